@@ -22,6 +22,11 @@ namespace MiteRa
         /// </summary>
         private List<Player> _allPlayers;
 
+        /// <summary>
+        /// The player that Save wrote, new or edited; null until a save succeeds.
+        /// </summary>
+        public Player? SavedPlayer { get; private set; }
+
         public AddPlayerDialog()
         {
             InitializeComponent();
@@ -186,6 +191,7 @@ namespace MiteRa
                         player.Club = club;
 
                         SavePlayers();
+                        SavedPlayer = player;
                         MessageBox.Show($"Player '{name}' updated!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
                         DialogResult = true;
                         Close();
@@ -208,6 +214,7 @@ namespace MiteRa
                     // Added to the list before saving; if the save throws, the player stays in the
                     // in-memory list and a retried Save would add it twice.
                     SavePlayers();
+                    SavedPlayer = player;
 
                     MessageBox.Show($"Player '{name}' added!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
                     DialogResult = true;

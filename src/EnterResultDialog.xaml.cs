@@ -39,7 +39,7 @@ public partial class EnterResultDialog : Window
         Player2WarlordKillLabel.Text = $"{_pairing.Player2?.Name ?? "Player 2"}'s Warlord Killed (by {_pairing.Player1?.Name ?? "Player 1"})";
 
         // Pre-fill if already has results
-        if (_pairing.Result != PairingResult.NotPlayed)
+        if (_pairing.Result != PairingResult.Pending)
         {
             Player1MPBox.Text = _pairing.Player1MassacrePoints.ToString();
             Player2MPBox.Text = _pairing.Player2MassacrePoints.ToString();

@@ -1202,6 +1202,8 @@ namespace MiteRa.Pages
                 var dialog = new EnterResultDialog(pairingDisplay.Pairing);
                 if (dialog.ShowDialog() == true)
                 {
+                    // A Locked round whose results are now all in becomes Completed.
+                    _tournament?.Rounds.LastOrDefault()?.CheckIfComplete();
                     // The save is started without awaiting it. The reload below reads the
                     // in-memory tournament that the dialog has already updated.
                     SaveTournamentAsync();

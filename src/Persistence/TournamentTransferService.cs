@@ -466,7 +466,7 @@ namespace MiteRa.Persistence
         /// This keeps the same rules as the persistence service so export names match saved file
         /// names.
         /// </summary>
-        private static string SanitizeFileName(string fileName)
+        internal static string SanitizeFileName(string fileName)
         {
             if (string.IsNullOrWhiteSpace(fileName))
             {

@@ -227,7 +227,7 @@ namespace MiteRa.Utils
                             }
                             break;
 
-                        // Any other result, such as None, leaves both players' stats untouched,
+                        // Any other result leaves both players' stats untouched,
                         // including games played.
                         default:
                             continue;
@@ -287,7 +287,7 @@ namespace MiteRa.Utils
                     foreach (var pairing in round.Pairings.OrderBy(p => p.TableNumber))
                     {
                         // Byes, pairings missing a player and unreported results produce no row.
-                        if (!pairing.IsBye && pairing.Player1 != null && pairing.Player2 != null && pairing.Result != PairingResult.None)
+                        if (!pairing.IsBye && pairing.Player1 != null && pairing.Player2 != null && pairing.Result != PairingResult.Pending)
                         {
                             // The winner is always written first. Any result other than the two
                             // win cases is written as a draw with Player1 first.
