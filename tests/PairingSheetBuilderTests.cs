@@ -12,8 +12,7 @@ public class PairingSheetBuilderTests
         var round = new Round(2, tournament.Id);
         round.AddPairing(new Pairing(p[4], p[1], 2, Guid.Empty));
         round.AddPairing(new Pairing(p[0], p[3], 1, Guid.Empty));
-        round.AddPairing(Bye(p[6]) );
-        round.Pairings[2].TableNumber = 4;
+        round.AddPairing(new Pairing(p[6], 4, Guid.Empty));
         round.AddPairing(new Pairing(p[2], p[5], 3, Guid.Empty));
         return round;
     }
