@@ -70,6 +70,18 @@ public class SwissPairingServiceTests
         Assert.Equal(new[] { "Anna-Dagny", "Bjorn-Cnut" }, pairings.Select(Names));
     }
 
+    [Fact]
+    public void ClubAvoidance_StillAvoidsWhatItCanWhenNotEveryClashCanBeAvoided()
+    {
+        var tournament = Started(SwissPairingCriteria.Wins,
+            NewPlayer("Anna", 2000, "Jarls"), NewPlayer("Bjorn", 1900, "Jarls"), NewPlayer("Cnut", 1800, "Jarls"), NewPlayer("Dagny", 1700, "Huscarls"));
+        tournament.ClubAvoidance = true;
+
+        var pairings = _service.GeneratePairings(tournament, 1);
+
+        Assert.Equal(new[] { "Anna-Dagny", "Bjorn-Cnut" }, pairings.Select(Names));
+    }
+
     [Theory]
     [InlineData(SwissPairingCriteria.Wins, "Anna-Dagny")]
     [InlineData(SwissPairingCriteria.VictoryPoints, "Anna-Cnut")]
