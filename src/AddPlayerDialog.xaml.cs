@@ -18,9 +18,10 @@ namespace MiteRa
         private bool _isEditMode;
         /// <summary>
         /// Whole player list loaded at construction; Save mutates or appends to it and rewrites the
-        /// file from it, so changes made elsewhere after the dialog opened are overwritten.
+        /// file from it, so changes made elsewhere after the dialog opened are overwritten. Null
+        /// when the file could not be read, and then Save refuses to write.
         /// </summary>
-        private List<Player> _allPlayers;
+        private List<Player>? _allPlayers;
 
         /// <summary>
         /// The player that Save wrote, new or edited; null until a save succeeds.
@@ -101,10 +102,10 @@ namespace MiteRa
         }
 
         /// <summary>
-        /// A missing, unreadable or malformed file yields an empty list rather than an error, so a
-        /// later save can replace a corrupt file with only the new player.
+        /// A missing file yields an empty list; an unreadable or malformed one yields null, so a
+        /// later save cannot replace it with only the new player.
         /// </summary>
-        private List<Player> LoadPlayers()
+        private List<Player>? LoadPlayers()
         {
             try
             {
@@ -121,7 +122,7 @@ namespace MiteRa
             }
             catch
             {
-                return new List<Player>();
+                return null;
             }
         }
 
@@ -177,6 +178,9 @@ namespace MiteRa
 
             try
             {
+                if (_allPlayers == null)
+                    throw new InvalidOperationException("The player list could not be read, so nothing was saved.");
+
                 if (_isEditMode && _existingPlayer != null)
                 {
                     // Matched by Id against the freshly loaded list, because the passed player
@@ -211,9 +215,17 @@ namespace MiteRa
                         Club = club
                     };
                     _allPlayers.Add(player);
-                    // Added to the list before saving; if the save throws, the player stays in the
-                    // in-memory list and a retried Save would add it twice.
-                    SavePlayers();
+                    // Added to the list before saving; if the save throws, the player is taken out
+                    // again so a retried Save adds it once.
+                    try
+                    {
+                        SavePlayers();
+                    }
+                    catch
+                    {
+                        _allPlayers.Remove(player);
+                        throw;
+                    }
                     SavedPlayer = player;
 
                     MessageBox.Show($"Player '{name}' added!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -171,8 +171,8 @@ namespace MiteRa
                 _pairing.Player2ConquestPoints = 0;
                 _pairing.UsesConquestPoints = false;
             }
-            // If this was a BYE becoming real pairing, set to Pending
-            else if (_originalPlayer2 == null && player2 != null)
+            // If the players changed, including a BYE becoming a real pairing, set to Pending
+            else if (_originalPlayer1?.Id != player1.Id || _originalPlayer2?.Id != player2?.Id)
             {
                 _pairing.Result = PairingResult.Pending;
                 _pairing.Player1VictoryPoints = 0;

@@ -181,6 +181,8 @@ public partial class EnterResultDialog : Window
         {
             // Draw
             (player1VP, player2VP) = Pairing.CalculateVictoryPoints(primaryScore1, primaryScore2, true);
+            if (primaryScore2 > primaryScore1)
+                (player1VP, player2VP) = (player2VP, player1VP);
             int difference = Math.Abs(primaryScore1 - primaryScore2);
             DifferenceText.Text = difference == 0 ? $"Equal {scoreType} - Draw (10-10 VP)" : $"{scoreType} Difference: {difference} ({primaryScore1}-{primaryScore2})";
         }

@@ -246,17 +246,23 @@ namespace MiteRa
 
                 // Get paths
                 string dataPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
+                string restorePath = dataPath + ".restore";
 
-                // Remove the current Data folder
+                // Extract the backup zip beside Data first, so a damaged or non-zip file fails
+                // before the current data is touched. ExtractToDirectory must have an empty
+                // target, otherwise it throws on files that already exist.
+                if (Directory.Exists(restorePath))
+                {
+                    Directory.Delete(restorePath, true);
+                }
+                System.IO.Compression.ZipFile.ExtractToDirectory(dialog.FileName, restorePath);
+
+                // Remove the current Data folder and put the extracted one in its place
                 if (Directory.Exists(dataPath))
                 {
-                    // The delete is recursive, and ExtractToDirectory must have an empty target,
-                    // otherwise it throws on files that already exist.
                     Directory.Delete(dataPath, true);
                 }
-
-                // Extract the backup zip
-                System.IO.Compression.ZipFile.ExtractToDirectory(dialog.FileName, dataPath);
+                Directory.Move(restorePath, dataPath);
 
                 StatusMessageText.Text = "Restore completed successfully";
 

@@ -211,17 +211,25 @@ namespace MiteRa
                 StatusMessageText.Text = "Restoring backup...";
 
                 string dataFolder = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
+                string restoreFolder = dataFolder + ".restore";
 
-                // The old folder is removed first because this ExtractToDirectory overload throws
-                // if any file it extracts already exists.
-                if (Directory.Exists(dataFolder))
+                // The backup is extracted beside Data first, so a damaged or non-zip file fails
+                // before the current data is touched. This ExtractToDirectory overload throws if
+                // any file it extracts already exists, so a leftover folder is removed first.
+                if (Directory.Exists(restoreFolder))
                 {
-                    Directory.Delete(dataFolder, true);
+                    Directory.Delete(restoreFolder, true);
                 }
 
                 // The archive's entries become the contents of Data. A zip made by
                 // BackupResults_Click holds the folder's contents, not the folder itself.
-                ZipFile.ExtractToDirectory(openFileDialog.FileName, dataFolder);
+                ZipFile.ExtractToDirectory(openFileDialog.FileName, restoreFolder);
+
+                if (Directory.Exists(dataFolder))
+                {
+                    Directory.Delete(dataFolder, true);
+                }
+                Directory.Move(restoreFolder, dataFolder);
 
                 StatusMessageText.Text = "Restore completed successfully";
                 MessageBox.Show(

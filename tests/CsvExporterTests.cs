@@ -1,3 +1,4 @@
+using System.Globalization;
 using MiteRa.Models;
 using MiteRa.Utils;
 using static MiteRa.Tests.TestSupport;
@@ -48,6 +49,26 @@ public class CsvExporterTests
             "2,Cnut,Vikings,10,0,0,3,1,0,0,1,0",
             "3,Bjorn,Vikings,7,3,12,0,0,0,1,1,0"
         }, rows);
+    }
+
+    [Fact]
+    public async Task StandingsCsv_WritesFractionalVictoryPointsWithAPointInAnyCulture()
+    {
+        _ = Downloads;
+        var tournament = Started(SwissPairingCriteria.Wins, _anna, _bjorn);
+        AddRound(tournament, Game(_anna, _bjorn, PairingResult.Player1Win, 10, 10));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var rows = await Rows(await CsvExporter.ExportTournamentStandingsToCsvAsync(tournament, "culture.csv"));
+
+            Assert.Equal("1,Anna,Vikings,10.5,10,10,3,1,0,0,1,0", rows[0]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

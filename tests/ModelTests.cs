@@ -41,12 +41,15 @@ public class PairingTests
     }
 
     [Fact]
-    public void RecordResult_ADrawOnUnequalPointsStillSplitsUnevenly()
+    public void RecordResult_ADrawOnUnequalPointsGivesTheLargerShareToTheHigherScore()
     {
         var unequal = Game(_anna, _bjorn, PairingResult.Draw, 8, 10);
         var equal = Game(_anna, _bjorn, PairingResult.Draw, 8, 8);
 
-        Assert.Equal((11m, 9m), (unequal.Player1VictoryPoints, unequal.Player2VictoryPoints));
+        var reversed = Game(_anna, _bjorn, PairingResult.Draw, 10, 8);
+
+        Assert.Equal((9m, 11m), (unequal.Player1VictoryPoints, unequal.Player2VictoryPoints));
+        Assert.Equal((11m, 9m), (reversed.Player1VictoryPoints, reversed.Player2VictoryPoints));
         Assert.Equal((10m, 10m), (equal.Player1VictoryPoints, equal.Player2VictoryPoints));
         Assert.Equal((1, 1), (unequal.Player1Score, unequal.Player2Score));
     }

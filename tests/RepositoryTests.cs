@@ -49,6 +49,23 @@ public class PlayerRepositoryTests
     }
 
     [Fact]
+    public async Task ConcurrentAddsAndImports_AreAllKeptOnFile()
+    {
+        var repository = new PlayerRepository(_file);
+        var csvFiles = Enumerable.Range(0, 10).Select(i =>
+        {
+            var csv = Path.Combine(TempDir(), "players.csv");
+            File.WriteAllLines(csv, Enumerable.Range(0, 20).Select(j => $"Imported {i}-{j}"));
+            return csv;
+        }).ToList();
+
+        await Task.WhenAll(Enumerable.Range(0, 100).Select(i => Task.Run(() => repository.AddPlayerAsync(NewPlayer($"Added {i}"))))
+            .Concat(csvFiles.Select(csv => Task.Run(async () => Assert.Empty((await repository.ImportPlayersFromCsvAsync(csv)).errors)))));
+
+        Assert.Equal(300, (await new PlayerRepository(_file).GetAllPlayersAsync()).Count);
+    }
+
+    [Fact]
     public async Task ImportPlayersFromCsv_ReportsAMissingFile()
     {
         var (added, _, errors) = await new PlayerRepository(_file).ImportPlayersFromCsvAsync(Path.Combine(TempDir(), "none.csv"));

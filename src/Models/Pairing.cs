@@ -254,12 +254,13 @@ namespace MiteRa.Models
             var pointsForComparison2 = usingCP ? Player2ConquestPoints : player2MP;
             
             // A draw takes the 10 to 10 arm only when the compared points are equal. A draw with
-            // unequal points still gets an uneven split, and Player1 always gets the larger share.
+            // unequal points still gets an uneven split, and the player with more points gets the
+            // larger share.
             if (result == PairingResult.Draw)
             {
                 var (winnerVP, loserVP) = CalculateVictoryPoints(pointsForComparison1, pointsForComparison2, isEqualMPDraw: true);
-                Player1VictoryPoints = winnerVP;
-                Player2VictoryPoints = loserVP;
+                Player1VictoryPoints = pointsForComparison1 >= pointsForComparison2 ? winnerVP : loserVP;
+                Player2VictoryPoints = pointsForComparison1 >= pointsForComparison2 ? loserVP : winnerVP;
             }
             else if (result == PairingResult.Player1Win)
             {

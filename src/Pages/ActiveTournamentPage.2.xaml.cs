@@ -854,7 +854,16 @@ namespace MiteRa.Pages
                     }
 
                     _tournament.Rounds.Add(round);
-                    await SaveTournament();
+                    try
+                    {
+                        await SaveTournament();
+                    }
+                    catch
+                    {
+                        // The unsaved round is taken out again, so memory matches the file.
+                        _tournament.Rounds.Remove(round);
+                        throw;
+                    }
 
                     string pairingMethod = isFirstRound
                         ? (_tournament.FirstRoundPairing == FirstRoundPairingMethod.EloRank
@@ -1066,7 +1075,17 @@ namespace MiteRa.Pages
         
         private async void SaveTournamentAsync()
         {
-            await SaveTournament();
+            // Nothing awaits this method, so a failed save is reported here rather than escaping
+            // to the dispatcher.
+            try
+            {
+                await SaveTournament();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error saving tournament:\n\n{ex.Message}",
+                              "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
         
         #region Players Tab
@@ -1196,14 +1215,22 @@ namespace MiteRa.Pages
             
             if (dialog.ShowDialog() == true)
             {
-                // Add selected players to tournament
-                foreach (var player in dialog.SelectedPlayers)
+                try
                 {
-                    _tournament.RegisterPlayer(player);
+                    // Add selected players to tournament
+                    foreach (var player in dialog.SelectedPlayers)
+                    {
+                        _tournament.RegisterPlayer(player);
+                    }
+
+                    await SaveTournament();
+                    LoadTournamentData(); // Reload to update everything
                 }
-                
-                await SaveTournament();
-                LoadTournamentData(); // Reload to update everything
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"Error adding players:\n\n{ex.Message}",
+                                  "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
         
@@ -1220,9 +1247,17 @@ namespace MiteRa.Pages
                 
                 if (result == MessageBoxResult.Yes)
                 {
-                    _tournament.UnregisterPlayer(playerItem.Player);
-                    await SaveTournament();
-                    LoadTournamentData(); // Reload everything
+                    try
+                    {
+                        _tournament.UnregisterPlayer(playerItem.Player);
+                        await SaveTournament();
+                        LoadTournamentData(); // Reload everything
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show($"Error removing player:\n\n{ex.Message}",
+                                      "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
             }
         }

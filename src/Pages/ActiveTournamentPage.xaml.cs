@@ -934,10 +934,18 @@ namespace MiteRa.Pages
                         round.Pairings.Add(pairing);
                     }
 
-                    // The round is added in memory before saving. The UI is reloaded only after
-                    // the save completes.
+                    // The round is added in memory before saving, and taken out again if the save
+                    // fails. The UI is reloaded only after the save completes.
                     _tournament.Rounds.Add(round);
-                    await SaveTournament();
+                    try
+                    {
+                        await SaveTournament();
+                    }
+                    catch
+                    {
+                        _tournament.Rounds.Remove(round);
+                        throw;
+                    }
 
                     string pairMethod = isFirstRound
                         ? (_tournament.FirstRoundPairing == FirstRoundPairingMethod.EloRank
@@ -1362,7 +1370,20 @@ namespace MiteRa.Pages
 
         private async void SaveTournamentAsync()
         {
-            await SaveTournament();
+            // Nothing awaits this method, so a failed save is reported here rather than escaping
+            // to the dispatcher.
+            try
+            {
+                await SaveTournament();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(
+                    "Error saving tournament:\n\n" + ex.Message,
+                    "Error",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
         }
 
         #region Players Tab

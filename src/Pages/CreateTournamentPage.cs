@@ -304,6 +304,8 @@ namespace MiteRa.Pages
         /// </summary>
         private async void CreateTournament()
         {
+            // Disabled while the tournament is saved, so a second click can't create it twice.
+            NextButton.IsEnabled = false;
             try
             {
                 string name = TournamentNameTextBox.Text.Trim();
@@ -376,6 +378,10 @@ namespace MiteRa.Pages
             {
                 MessageBox.Show($"Error creating tournament:\n\n{ex.Message}",
                     "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                NextButton.IsEnabled = true;
             }
         }
     }

@@ -117,12 +117,9 @@ namespace MiteRa.Pages
                 {
                     try
                     {
-                        // The path is rebuilt from name and date with only spaces replaced, e.g.
-                        // "Spring Open" on 2024-03-09 gives "Spring_Open_2024-03-09.json". Delete
-                        // builds its name through SanitizeFileName, so names holding invalid
-                        // file-name characters or longer than 50 characters resolve to different
-                        // paths here and there.
-                        string filename = $"{tournament.Name.Replace(" ", "_")}_{tournament.Date:yyyy-MM-dd}.json";
+                        // The path is rebuilt from the sanitized name and date, as at save time, e.g.
+                        // "Spring Open" on 2024-03-09 gives "Spring_Open_2024-03-09.json".
+                        string filename = $"{SanitizeFileName(tournament.Name)}_{tournament.Date:yyyy-MM-dd}.json";
                         string tournamentPath = Path.Combine(
                             AppDomain.CurrentDomain.BaseDirectory,
                             "Data",

@@ -18,7 +18,7 @@ namespace MiteRa.Persistence
         private readonly string _dataFilePath;
         private readonly JsonSerializerOptions _jsonOptions;
         /// <summary>
-        /// Guards _clubs only; file reads and writes happen outside the lock.
+        /// Guards _clubs and the file writes; file reads happen outside the lock.
         /// </summary>
         private readonly object _lock = new object();
         /// <summary>
@@ -84,12 +84,12 @@ namespace MiteRa.Persistence
             List<string> clubsCopy;
             lock (_lock)
             {
-                // Snapshot taken under the lock so serialization does not see a list changing
-                // underneath it.
+                // Snapshot taken and written under the lock so serialization does not see a list
+                // changing underneath it, and an older snapshot is never written last.
                 clubsCopy = new List<string>(_clubs);
+                string json = JsonSerializer.Serialize(clubsCopy, _jsonOptions);
+                File.WriteAllText(_dataFilePath, json);
             }
-            string json = JsonSerializer.Serialize(clubsCopy, _jsonOptions);
-            File.WriteAllText(_dataFilePath, json);
         }
 
         /// <summary>
@@ -122,7 +122,6 @@ namespace MiteRa.Persistence
                 _clubs.Add(clubName);
                 _clubs.Sort(StringComparer.OrdinalIgnoreCase);
             }
-            // Saved outside the lock, so two concurrent saves can finish in either order.
             Save();
         }
 

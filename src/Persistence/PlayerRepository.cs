@@ -17,10 +17,14 @@ namespace MiteRa.Persistence
         private readonly string _dataFolder;
         private readonly JsonSerializerOptions _jsonOptions;
         /// <summary>
-        /// Guards _players; file I/O runs outside it, so saves are not serialized against each
-        /// other.
+        /// Guards _players; file I/O runs outside it.
         /// </summary>
         private readonly object _lock = new object();
+        /// <summary>
+        /// Serializes saves, so each write takes its copy of the list after the previous write has
+        /// finished and the newest copy is written last.
+        /// </summary>
+        private readonly SemaphoreSlim _saveLock = new SemaphoreSlim(1, 1);
         private List<Player> _players;
 
         /// <summary>
@@ -131,6 +135,7 @@ namespace MiteRa.Persistence
         /// </summary>
         private async Task SavePlayersAsync()
         {
+            await _saveLock.WaitAsync().ConfigureAwait(false);
             try
             {
                 List<Player> playersCopy;
@@ -151,6 +156,10 @@ namespace MiteRa.Persistence
             catch (IOException ex)
             {
                 throw new IOException($"Failed to write players file at '{_dataFilePath}'", ex);
+            }
+            finally
+            {
+                _saveLock.Release();
             }
         }
 
@@ -436,11 +445,13 @@ namespace MiteRa.Persistence
 
                 // Skip header row if it exists
                 int startRow = 0;
-                // The first line is treated as a header if it contains any of these words, so a
-                // first player named e.g. "Nameless" is skipped.
-                if (lines[0].Contains("Name", StringComparison.OrdinalIgnoreCase) || 
-                    lines[0].Contains("Contact", StringComparison.OrdinalIgnoreCase) ||
-                    lines[0].Contains("Email", StringComparison.OrdinalIgnoreCase))
+                // The first line is treated as a header if one of its words is one of these, so
+                // "Player Name,Contact Details" is a header and a first player named e.g.
+                // "Nameless" is not.
+                var headerWords = lines[0].Split(',', ' ').Select(w => w.Trim().Trim('"'));
+                if (headerWords.Any(w => w.Equals("Name", StringComparison.OrdinalIgnoreCase) ||
+                    w.Equals("Contact", StringComparison.OrdinalIgnoreCase) ||
+                    w.Equals("Email", StringComparison.OrdinalIgnoreCase)))
                 {
                     startRow = 1;
                 }
@@ -475,25 +486,29 @@ namespace MiteRa.Persistence
                         continue;
                     }
 
-                    // Check if player already exists by name
-                    if (_players.Any(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+                    // The check and the add run under one lock, like every other change to
+                    // _players.
+                    lock (_lock)
                     {
-                        errors.Add($"Line {i + 1}: Player with name '{name}' already exists");
-                        skippedCount++;
-                        continue;
+                        // Check if player already exists by name
+                        if (_players.Any(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+                        {
+                            errors.Add($"Line {i + 1}: Player with name '{name}' already exists");
+                            skippedCount++;
+                            continue;
+                        }
+
+                        var player = new Player
+                        {
+                            Id = Guid.NewGuid(),
+                            Name = name,
+                            ContactDetails = contactDetails,
+                            Faction = faction,
+                            DateRegistered = DateTime.UtcNow
+                        };
+
+                        _players.Add(player);
                     }
-
-                    var player = new Player
-                    {
-                        Id = Guid.NewGuid(),
-                        Name = name,
-                        ContactDetails = contactDetails,
-                        Faction = faction,
-                        DateRegistered = DateTime.UtcNow
-                    };
-
-                    // Added without taking _lock, unlike every other change to _players.
-                    _players.Add(player);
                     addedCount++;
                 }
 

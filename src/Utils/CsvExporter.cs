@@ -75,12 +75,12 @@ namespace MiteRa.Utils
                     var faction = EscapeCsvField(standing.Faction);
 
                     // The "0.#" format drops a trailing zero, so 12 VP prints as "12" and 12.5 as
-                    // "12.5".
+                    // "12.5", with a point in every culture.
                     csv.AppendLine(
                         $"{rank}," +
                         $"{playerName}," +
                         $"{faction}," +
-                        $"{standing.TotalVictoryPoints:0.#}," +
+                        $"{standing.TotalVictoryPoints.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)}," +
                         $"{standing.TotalMP}," +
                         $"{standing.MassacrePointsAgainst}," +
                         $"{standing.TotalPoints}," +
