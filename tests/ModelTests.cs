@@ -45,7 +45,6 @@ public class PairingTests
     {
         var unequal = Game(_anna, _bjorn, PairingResult.Draw, 8, 10);
         var equal = Game(_anna, _bjorn, PairingResult.Draw, 8, 8);
-
         var reversed = Game(_anna, _bjorn, PairingResult.Draw, 10, 8);
 
         Assert.Equal((9m, 11m), (unequal.Player1VictoryPoints, unequal.Player2VictoryPoints));

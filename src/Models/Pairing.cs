@@ -259,8 +259,9 @@ namespace MiteRa.Models
             if (result == PairingResult.Draw)
             {
                 var (winnerVP, loserVP) = CalculateVictoryPoints(pointsForComparison1, pointsForComparison2, isEqualMPDraw: true);
-                Player1VictoryPoints = pointsForComparison1 >= pointsForComparison2 ? winnerVP : loserVP;
-                Player2VictoryPoints = pointsForComparison1 >= pointsForComparison2 ? loserVP : winnerVP;
+                (Player1VictoryPoints, Player2VictoryPoints) = pointsForComparison1 >= pointsForComparison2
+                    ? (winnerVP, loserVP)
+                    : (loserVP, winnerVP);
             }
             else if (result == PairingResult.Player1Win)
             {

@@ -81,13 +81,11 @@ namespace MiteRa.Persistence
 
         private void Save()
         {
-            List<string> clubsCopy;
             lock (_lock)
             {
-                // Snapshot taken and written under the lock so serialization does not see a list
-                // changing underneath it, and an older snapshot is never written last.
-                clubsCopy = new List<string>(_clubs);
-                string json = JsonSerializer.Serialize(clubsCopy, _jsonOptions);
+                // Serialized and written under the lock so serialization does not see a list
+                // changing underneath it, and an older list is never written last.
+                string json = JsonSerializer.Serialize(_clubs, _jsonOptions);
                 File.WriteAllText(_dataFilePath, json);
             }
         }
