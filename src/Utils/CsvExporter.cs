@@ -157,7 +157,7 @@ namespace MiteRa.Utils
                             standing.Wins++;
                             standing.TotalPoints += 3;
                             standing.GamesPlayed++;
-                            standing.TotalVictoryPoints += (decimal)pairing.Player1VictoryPoints;
+                            standing.TotalVictoryPoints += pairing.Player1VictoryPoints;
                             standing.TotalMP += pairing.Player1MassacrePoints;
                         }
                         continue;
@@ -176,7 +176,7 @@ namespace MiteRa.Utils
                                 p1Win.Wins++;
                                 p1Win.TotalPoints += 3;
                                 p1Win.GamesPlayed++;
-                                p1Win.TotalVictoryPoints += (decimal)pairing.Player1VictoryPoints;
+                                p1Win.TotalVictoryPoints += pairing.Player1VictoryPoints;
                                 p1Win.TotalMP += pairing.Player1MassacrePoints;
                             }
                             if (playerStandings.TryGetValue(pairing.Player2.Id, out var p2Loss))
@@ -184,7 +184,7 @@ namespace MiteRa.Utils
                                 p2Loss.Losses++;
                                 p2Loss.TotalPoints += 0;
                                 p2Loss.GamesPlayed++;
-                                p2Loss.TotalVictoryPoints += (decimal)pairing.Player2VictoryPoints;
+                                p2Loss.TotalVictoryPoints += pairing.Player2VictoryPoints;
                                 p2Loss.TotalMP += pairing.Player2MassacrePoints;
                             }
                             break;
@@ -195,7 +195,7 @@ namespace MiteRa.Utils
                                 p2Win.Wins++;
                                 p2Win.TotalPoints += 3;
                                 p2Win.GamesPlayed++;
-                                p2Win.TotalVictoryPoints += (decimal)pairing.Player2VictoryPoints;
+                                p2Win.TotalVictoryPoints += pairing.Player2VictoryPoints;
                                 p2Win.TotalMP += pairing.Player2MassacrePoints;
                             }
                             if (playerStandings.TryGetValue(pairing.Player1.Id, out var p1Loss))
@@ -203,7 +203,7 @@ namespace MiteRa.Utils
                                 p1Loss.Losses++;
                                 p1Loss.TotalPoints += 0;
                                 p1Loss.GamesPlayed++;
-                                p1Loss.TotalVictoryPoints += (decimal)pairing.Player1VictoryPoints;
+                                p1Loss.TotalVictoryPoints += pairing.Player1VictoryPoints;
                                 p1Loss.TotalMP += pairing.Player1MassacrePoints;
                             }
                             break;
@@ -214,7 +214,7 @@ namespace MiteRa.Utils
                                 p1Draw.Draws++;
                                 p1Draw.TotalPoints += 1;
                                 p1Draw.GamesPlayed++;
-                                p1Draw.TotalVictoryPoints += (decimal)pairing.Player1VictoryPoints;
+                                p1Draw.TotalVictoryPoints += pairing.Player1VictoryPoints;
                                 p1Draw.TotalMP += pairing.Player1MassacrePoints;
                             }
                             if (playerStandings.TryGetValue(pairing.Player2.Id, out var p2Draw))
@@ -222,7 +222,7 @@ namespace MiteRa.Utils
                                 p2Draw.Draws++;
                                 p2Draw.TotalPoints += 1;
                                 p2Draw.GamesPlayed++;
-                                p2Draw.TotalVictoryPoints += (decimal)pairing.Player2VictoryPoints;
+                                p2Draw.TotalVictoryPoints += pairing.Player2VictoryPoints;
                                 p2Draw.TotalMP += pairing.Player2MassacrePoints;
                             }
                             break;
