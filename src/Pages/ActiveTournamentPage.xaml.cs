@@ -1273,8 +1273,8 @@ namespace MiteRa.Pages
                 {
                     Title = "Export Tournament",
                     FileName = TournamentTransferService.BuildExportFileName(_tournament),
-                    DefaultExt = ".sagatourney",
-                    Filter = "QUAVADOR Tournament Export (*.sagatourney)|*.sagatourney|JSON Files (*.json)|*.json|All Files (*.*)|*.*",
+                    DefaultExt = TournamentTransferService.FileExtension,
+                    Filter = TournamentTransferService.FileDialogFilter,
                     InitialDirectory = System.IO.Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                         "Downloads")

@@ -214,8 +214,8 @@ namespace MiteRa.Pages
                 {
                     Title = "Export Tournament",
                     FileName = TournamentTransferService.BuildExportFileName(tournament),
-                    DefaultExt = ".sagatourney",
-                    Filter = "QUAVADOR Tournament Export (*.sagatourney)|*.sagatourney|JSON Files (*.json)|*.json|All Files (*.*)|*.*",
+                    DefaultExt = TournamentTransferService.FileExtension,
+                    Filter = TournamentTransferService.FileDialogFilter,
                     InitialDirectory = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                         "Downloads")
@@ -277,7 +277,7 @@ namespace MiteRa.Pages
                 var dialog = new OpenFileDialog
                 {
                     Title = "Import Tournament",
-                    Filter = "QUAVADOR Tournament Export (*.sagatourney)|*.sagatourney|JSON Files (*.json)|*.json|All Files (*.*)|*.*",
+                    Filter = TournamentTransferService.FileDialogFilter,
                     InitialDirectory = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                         "Downloads")
